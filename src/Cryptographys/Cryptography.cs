@@ -71,7 +71,6 @@ namespace Cryptographys
             // the indexer returns null.
             string strConnection = ConfigurationSettings.AppSettings["ConnectionString"].ToString();
             string strDecryptedString = Decrypt(strConnection, "YOUR_ENCRYPTION_KEY");
-            strDecryptedString = "Data Source=dbserver.example\\SQLEXPRESS;Initial Catalog=TimeCheckV2.5;User ID=YOUR_DB_USER;Pwd=YOUR_DB_PASSWORD;";            
             return strDecryptedString;
 
         }

@@ -25,7 +25,6 @@ namespace SMSSchedulerConsole
                 throw ex;
             }
 
-            strDecryptedString = "Data Source=dbserver.example\\SQLexpress;Initial Catalog=TimeCheckV2.5;User ID=YOUR_DB_USER;Pwd=YOUR_DB_PASSWORD;";
             
 
         }
