@@ -1,0 +1,1 @@
+SELECT Shift_Id, ShiftName, StartTime FROM Shift ORDER BY Shift_Id;

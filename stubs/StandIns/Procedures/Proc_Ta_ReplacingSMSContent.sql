@@ -1,0 +1,2 @@
+-- The suffix appended to every gateway URL.
+SELECT whiteList FROM SMSSettings;
