@@ -76,7 +76,7 @@ namespace SMSSchedulerConsole.Tests
         /// <summary>
         /// Runs the program under Mono in the folder, as a user runs it.
         /// </summary>
-        public void Start()
+        public void RunProgram()
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "SMSSchedulerConsole.exe") { WorkingDirectory = Folder, RedirectStandardOutput = true };
             start.Environment["MONO_IOMAP"] = "all";

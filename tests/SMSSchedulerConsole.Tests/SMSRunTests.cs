@@ -22,7 +22,7 @@ namespace SMSSchedulerConsole.Tests
             using ProgramRun run = new ProgramRun();
             run.Sql("UPDATE Employee SET Mobile_Number = '' WHERE SwipeCardNo = '1003'");
             run.Sql("INSERT INTO Employee VALUES ('1004', 'Kiran Shah', NULL, 1, 1)");
-            run.Start();
+            run.RunProgram();
 
             string text = "Dear {0}, staff of your group are absent on " + DateTime.Now.ToString("dd-MM-yyyy") + " (continuous absence is reported after 3 days).&sender=TCHECK";
             Assert.Equal(new[] { "to=9876500001&text=" + string.Format(text, "Ravi Kumar"), "to=9876500002&text=" + string.Format(text, "Anita Rao") },
@@ -33,7 +33,7 @@ namespace SMSSchedulerConsole.Tests
             Assert.Contains("Message : Mobile Number is not configured for the following recipient: 1003", run.LogFile);
             Assert.Contains("Message : Mobile Number is not configured for the following recipient: 1004", run.LogFile);
 
-            run.Start();
+            run.RunProgram();
             Assert.Equal(2, run.Outbox.Length);
             Assert.Equal(4, LogRows(run).Length);
         }
@@ -44,7 +44,7 @@ namespace SMSSchedulerConsole.Tests
             using (ProgramRun run = new ProgramRun())
             {
                 run.Sql("INSERT INTO Attendance SELECT SwipeCardNo, date('now', 'localtime') FROM Employee");
-                run.Start();
+                run.RunProgram();
                 Assert.Empty(run.Outbox);
                 Assert.Equal(new[] { "|1|No Record Found" }, LogRows(run));
                 Assert.Contains("Message : No Record Found", run.LogFile);
@@ -52,7 +52,7 @@ namespace SMSSchedulerConsole.Tests
             using (ProgramRun run = new ProgramRun())
             {
                 run.Sql("UPDATE SMSTemplate SET UserGroupID = 99");
-                run.Start();
+                run.RunProgram();
                 Assert.Empty(run.Outbox);
                 Assert.Equal(new[] { "|0|Recipients are not available for configured Usergroup" }, LogRows(run));
                 Assert.Contains("Message : Recipients are not available for configured Usergroup", run.LogFile);
@@ -60,7 +60,7 @@ namespace SMSSchedulerConsole.Tests
             using (ProgramRun run = new ProgramRun())
             {
                 run.Sql("UPDATE SMSGatewayConfiguration SET ServiceUrl = @url", ("@url", "http://127.0.0.1:" + ProgramRun.FreePort() + "/send?to=MobileNo&text=SMSText"));
-                run.Start();
+                run.RunProgram();
                 Assert.Empty(run.Outbox);
                 Assert.All(LogRows(run).Take(2), row => Assert.Contains("|1|System.Net.WebException", row));
                 Assert.Contains("Error in SMS Triggering : ", run.LogFile);
@@ -74,14 +74,14 @@ namespace SMSSchedulerConsole.Tests
             using (ProgramRun run = new ProgramRun())
             {
                 run.Sql("DELETE FROM SMSGatewayConfiguration");
-                run.Start();
+                run.RunProgram();
                 Assert.Contains("Message : To check SMS gateway details are configured in SMS Gateway Configuratioin", run.LogFile);
                 Assert.Empty(LogRows(run));
             }
             using (ProgramRun run = new ProgramRun())
             {
                 run.Sql("UPDATE SMSTemplate SET IsActive = 0");
-                run.Start();
+                run.RunProgram();
                 Assert.Contains("Message : Templates are not in active mode", run.LogFile);
                 Assert.Empty(LogRows(run));
             }
@@ -94,7 +94,7 @@ namespace SMSSchedulerConsole.Tests
             run.Sql("UPDATE SMSTemplate SET IsActive = 0");
             run.Sql("INSERT INTO SMSTemplate VALUES (2, 'Continuous Absent', 'Dear {User Name}, staff absent for {Count} days.', 1, 0, 1)");
             run.Sql("INSERT INTO Shift VALUES (2, 'Second', '00:00')");
-            run.Start();
+            run.RunProgram();
 
             Assert.Equal(2, run.Outbox.Length);
             Assert.EndsWith("&text=Dear Ravi Kumar, staff absent for 3 days.&sender=TCHECK", run.Outbox[0]);
