@@ -287,7 +287,7 @@ namespace StandIns
         /// <summary>
         /// Runs the statements in order; each one that returns columns gives one result set.
         /// </summary>
-        List<(string[] Names, List<object[]> Rows)> Execute(string sql, List<SqliteParameter> parameters)
+        public List<(string[] Names, List<object[]> Rows)> Execute(string sql, List<SqliteParameter> parameters)
         {
             List<(string[] Names, List<object[]> Rows)> results = new List<(string[] Names, List<object[]> Rows)>();
             using (SqliteConnection connection = new SqliteConnection(connectionString))

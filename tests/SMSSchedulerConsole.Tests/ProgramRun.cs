@@ -22,7 +22,6 @@ namespace SMSSchedulerConsole.Tests
         static readonly string ProgramFolder = Path.Combine(AppContext.BaseDirectory, "../../../../../src/SMSSchedulerConsole/bin/Debug/net48");
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         public readonly string ConfigFile;
-        readonly string databaseFile;
         readonly SqlServerStandIn sqlServer;
         readonly GatewayStandIn gateway;
 
@@ -30,9 +29,8 @@ namespace SMSSchedulerConsole.Tests
         {
             foreach (string file in Directory.GetFiles(ProgramFolder))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
-            databaseFile = Path.Combine(Folder, "TimeCheck.db");
             int sqlPort = FreePort(), gatewayPort = FreePort();
-            sqlServer = new SqlServerStandIn(databaseFile, sqlPort);
+            sqlServer = new SqlServerStandIn(Path.Combine(Folder, "TimeCheck.db"), sqlPort);
             sqlServer.Start();
             gateway = new GatewayStandIn(Path.Combine(Folder, "outbox.txt"), gatewayPort);
             gateway.Start();
@@ -56,21 +54,8 @@ namespace SMSSchedulerConsole.Tests
         /// </summary>
         public List<object[]> Sql(string sql, params (string Name, object Value)[] parameters)
         {
-            using SqliteConnection connection = new SqliteConnection("Data Source=" + databaseFile + ";Pooling=False");
-            connection.Open();
-            SqliteCommand command = connection.CreateCommand();
-            command.CommandText = sql;
-            foreach ((string name, object value) in parameters)
-                command.Parameters.AddWithValue(name, value);
-            List<object[]> rows = new List<object[]>();
-            using SqliteDataReader reader = command.ExecuteReader();
-            while (reader.Read())
-            {
-                object[] row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
-            }
-            return rows;
+            List<(string[] Names, List<object[]> Rows)> results = sqlServer.Execute(sql, parameters.Select(parameter => new SqliteParameter(parameter.Name, parameter.Value)).ToList());
+            return results.Count > 0 ? results[0].Rows : new List<object[]>();
         }
 
         /// <summary>
