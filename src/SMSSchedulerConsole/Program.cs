@@ -28,10 +28,9 @@ namespace SMSSchedulerConsole
        
         /// <summary>
         /// Expects the template procedure to return two tables. Table 0 holds gateway settings, and
-        /// only its first row is read. Table 1 holds the active templates. Every database call
-        /// below sits inside the outer try, so an exception from any of them ends the whole run,
-        /// including templates and shifts not yet reached. The empty catch then returns without
-        /// writing anything.
+        /// only its first row is read. Table 1 holds the active templates. An exception while
+        /// handling one template and shift is written to the log file and the run goes on with the
+        /// next pair; any other exception ends the run and is written to the log file too.
         /// </summary>
         public void GetSMSSchedule()
         {
@@ -58,6 +57,8 @@ namespace SMSSchedulerConsole
                         gdtShift = objSms.GettingDataTable("Proc_Ta_GettingShiftDetailsForSMS");
                         foreach (DataRow drShift in gdtShift.Rows)
                         {
+                            try
+                            {
                                 IsTrigger = 0;
 
                                 Console.WriteLine("Template Name:" + Convert.ToString(drConfigSettings["TemplateName"]));
@@ -192,6 +193,12 @@ namespace SMSSchedulerConsole
                                     }
 
                             }
+                            }
+                            catch (Exception ex)
+                            {
+                                WriteErrorLog("Triggered Date and Time:" + DateTime.Now.ToString() + System.Environment.NewLine + "Template Name:" + Convert.ToString(drConfigSettings["TemplateName"]) + System.Environment.NewLine + "Shift ID:" + Convert.ToString(drShift["Shift_Id"]) + System.Environment.NewLine + "Message : " + ex.ToString());
+                                WriteErrorLog("*********************************************************************************************");
+                            }
 
                             }
 
@@ -214,8 +221,10 @@ namespace SMSSchedulerConsole
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteErrorLog("Triggered Date and Time:" + DateTime.Now.ToString() + System.Environment.NewLine + "Message : " + ex.ToString());
+                WriteErrorLog("*********************************************************************************************");
             }
         }
         /// <summary>

@@ -66,6 +66,14 @@ namespace SMSSchedulerConsole.Tests
                 Assert.Contains("Error in SMS Triggering : ", run.LogFile);
                 Assert.Contains("Recipient: Anita Rao", run.LogFile);
             }
+            using (ProgramRun run = new ProgramRun())
+            {
+                run.Sql("INSERT INTO SMSTemplate VALUES (2, 'Late Alert', 'Hi {User Name}, late staff today.', 1, 0, 1)");
+                run.Sql("CREATE TRIGGER LogRefused BEFORE INSERT ON SMSLog WHEN CAST(NEW.TemplateID AS INTEGER) = 1 BEGIN SELECT RAISE(FAIL, 'SMS log refused the row'); END");
+                run.RunProgram();
+                Assert.Contains("Template Name:Absent Alert" + Environment.NewLine + "Shift ID:1" + Environment.NewLine + "Message : System.Data.SqlClient.SqlException", run.LogFile);
+                Assert.Equal(new[] { "1001|1|Fine", "1002|1|Fine", "1003|0|Mobile Number is not configured for the following recipient: 1003" }, LogRows(run));
+            }
         }
 
         [Fact]
