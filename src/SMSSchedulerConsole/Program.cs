@@ -120,7 +120,7 @@ namespace SMSSchedulerConsole
                                                             , Convert.ToInt16(drShift["Shift_Id"])
                                                             , Convert.ToString(dr["SwipeCardNo"])
                                                             , Convert.ToString(dsEmployees.Tables[0].Rows[0]["next"])
-                                                            , Convert.ToString(mobileDataset.Tables[1].Rows[0]["Continue_AbsentDays"])
+                                                            , Convert.ToString(drConfigSettings["Continue_AbsentDays"])
                                                          );
                                                 }
                                                 else
