@@ -236,12 +236,11 @@ namespace SMSSchedulerConsole
         {
             try
             {
-                // The destination key is checked only after "=", but Replace swaps every
-                // occurrence of it in the URL. For example, with destination key "DK" and message
-                // key "MK", "...?to=DK&msg=MK" becomes "...?to=<mobile>&msg=MK" here.
+                // Only the "=key" form is replaced. For example, with destination key "DK" and
+                // message key "MK", "...?to=DK&msg=MK" becomes "...?to=<mobile>&msg=MK" here.
                 if (serviceUrl.Contains("=" + destinationKey))
                 {
-                    serviceUrl = serviceUrl.Replace(destinationKey, MobNo);
+                    serviceUrl = serviceUrl.Replace("=" + destinationKey, "=" + MobNo);
                 }
 
                 // Placeholders are filled in this order: recipient name, the absent-day count
@@ -259,11 +258,11 @@ namespace SMSSchedulerConsole
                     SMSTemplate = SMSTemplate.Replace("{Date}", DateTime.Now.ToString("dd-MM-yyyy"));
                 }
 
-                // This runs after the placeholders, so the finished text is what goes into the
-                // URL. Only the "=key" form is replaced.
+                // This runs after the placeholders, so the finished text, escaped for the query
+                // string, is what goes into the URL. Only the "=key" form is replaced.
                 if (serviceUrl.Contains("=" + messageKey))
                 {
-                    serviceUrl = serviceUrl.Replace("=" + messageKey, "=" + SMSTemplate);
+                    serviceUrl = serviceUrl.Replace("=" + messageKey, "=" + Uri.EscapeDataString(SMSTemplate));
                 }
                
                 // GetWhiteListData returns an empty table when its query fails, so the message is
@@ -304,9 +303,9 @@ namespace SMSSchedulerConsole
 
                 // The full exception text is stored as the status message. If this insert also
                 // fails, the exception leaves this method.
-                InsertLogDetails(templateId, ReceiversID, exceptionEmployees, true, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
+                InsertLogDetails(templateId, ReceiversID, exceptionEmployees, false, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
                
-                WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + System.Environment.NewLine + "Template Name: " + TemplateName + System.Environment.NewLine + "Shift ID" + System.Environment.NewLine + "Error in SMS Triggering : " + ex.Message.ToString() + System.Environment.NewLine + "Recipient: " + receivers + System.Environment.NewLine + "Message Content: " + SMSTemplate);
+                WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + System.Environment.NewLine + "Template Name: " + TemplateName + System.Environment.NewLine + "Shift ID: " + Convert.ToString(ShiftID) + System.Environment.NewLine + "Error in SMS Triggering : " + ex.Message.ToString() + System.Environment.NewLine + "Recipient: " + receivers + System.Environment.NewLine + "Message Content: " + SMSTemplate);
                 WriteErrorLog("*********************************************************************************************");
 
             }

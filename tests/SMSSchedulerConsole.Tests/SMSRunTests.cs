@@ -62,7 +62,7 @@ namespace SMSSchedulerConsole.Tests
                 run.Sql("UPDATE SMSGatewayConfiguration SET ServiceUrl = @url", ("@url", "http://127.0.0.1:" + ProgramRun.FreePort() + "/send?to=MobileNo&text=SMSText"));
                 run.RunProgram();
                 Assert.Empty(run.Outbox);
-                Assert.All(LogRows(run).Take(2), row => Assert.Contains("|1|System.Net.WebException", row));
+                Assert.All(LogRows(run).Take(2), row => Assert.Contains("|0|System.Net.WebException", row));
                 Assert.Contains("Error in SMS Triggering : ", run.LogFile);
                 Assert.Contains("Recipient: Anita Rao", run.LogFile);
             }
