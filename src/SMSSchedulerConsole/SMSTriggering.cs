@@ -180,6 +180,7 @@ namespace SMSSchedulerConsole
             finally
             {
                 CloseCon(connClass);
+                cmd.Parameters.Clear();
             }
         }
 
