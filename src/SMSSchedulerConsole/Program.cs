@@ -36,21 +36,21 @@ namespace SMSSchedulerConsole
         {
             try
             {
-                DataSet mobileDataset = new DataSet();
-                mobileDataset = objSms.GettingDataset("Proc_TA_SelectTemplateDetailsForSMSTriggering");
+                DataSet dsTemplateDetails = new DataSet();
+                dsTemplateDetails = objSms.GettingDataset("Proc_TA_SelectTemplateDetailsForSMSTriggering");
                 string strDestinationKey = string.Empty;
                 string strMessageKey = string.Empty;
-                string strSoapAction = string.Empty;
+                string strServiceUrl = string.Empty;
                 
-                if (mobileDataset.Tables.Count > 0)
+                if (dsTemplateDetails.Tables.Count > 0)
                 {
 
                     // Both tables must have rows; otherwise the else branch below records which
                     // configuration is missing.
-                    if ((mobileDataset.Tables[0].Rows.Count > 0) && (mobileDataset.Tables[1].Rows.Count > 0))
+                    if ((dsTemplateDetails.Tables[0].Rows.Count > 0) && (dsTemplateDetails.Tables[1].Rows.Count > 0))
                 {
                         int IsTrigger;
-                        foreach (DataRow drConfigSettings in mobileDataset.Tables[1].Rows)
+                        foreach (DataRow drConfigSettings in dsTemplateDetails.Tables[1].Rows)
                     {
                         // The shift list is fetched again for each template, so a change to shifts
                         // during the run is seen by later templates.
@@ -73,14 +73,14 @@ namespace SMSSchedulerConsole
                             {
                                 // A database NULL reaches the variable as an empty string through
                                 // Convert.ToString.
-                                if (mobileDataset.Tables[0].Rows[0]["ServiceUrl"] != null)
-                                    strSoapAction = Convert.ToString(mobileDataset.Tables[0].Rows[0]["ServiceUrl"]);
+                                if (dsTemplateDetails.Tables[0].Rows[0]["ServiceUrl"] != null)
+                                    strServiceUrl = Convert.ToString(dsTemplateDetails.Tables[0].Rows[0]["ServiceUrl"]);
 
-                                if (mobileDataset.Tables[0].Rows[0]["DestinationKey"] != null)
-                                    strDestinationKey = Convert.ToString(mobileDataset.Tables[0].Rows[0]["DestinationKey"]);
+                                if (dsTemplateDetails.Tables[0].Rows[0]["DestinationKey"] != null)
+                                    strDestinationKey = Convert.ToString(dsTemplateDetails.Tables[0].Rows[0]["DestinationKey"]);
 
-                                if (mobileDataset.Tables[0].Rows[0]["MessageKey"] != null)
-                                    strMessageKey = Convert.ToString(mobileDataset.Tables[0].Rows[0]["MessageKey"]);
+                                if (dsTemplateDetails.Tables[0].Rows[0]["MessageKey"] != null)
+                                    strMessageKey = Convert.ToString(dsTemplateDetails.Tables[0].Rows[0]["MessageKey"]);
 
                                 DataSet dsEmployees = new DataSet();
                                 SqlParameter paramtemplatenames = new SqlParameter("@TemplateName", Convert.ToString(drConfigSettings["TemplateName"]));
@@ -110,7 +110,7 @@ namespace SMSSchedulerConsole
                                                 {
                                                     if (Convert.ToString(dr["Mobile_Number"]) != string.Empty)
                                                     {
-                                                        SendSMSNotifications(strSoapAction, strDestinationKey, strMessageKey
+                                                        SendSMSNotifications(strServiceUrl, strDestinationKey, strMessageKey
                                                             , Convert.ToString(dr["Receivers"])
                                                             , Convert.ToString(dsEmployees.Tables[0].Rows[0]["Message"])
                                                             , Convert.ToString(dr["Mobile_Number"])
@@ -208,12 +208,12 @@ namespace SMSSchedulerConsole
                     {
                         // If both tables are empty, this test fails and the run logs the
                         // inactive-template message.
-                        if ((mobileDataset.Tables[0].Rows.Count==0) && (mobileDataset.Tables[1].Rows.Count > 0))
+                        if ((dsTemplateDetails.Tables[0].Rows.Count==0) && (dsTemplateDetails.Tables[1].Rows.Count > 0))
                         {
                             WriteErrorLog("Triggered Date and Time:" + DateTime.Now.ToString() + System.Environment.NewLine + "Message : To check SMS gateway details are configured in SMS Gateway Configuratioin");
                             WriteErrorLog("*********************************************************************************************");
                         }
-                        else if (mobileDataset.Tables[1].Rows.Count == 0)
+                        else if (dsTemplateDetails.Tables[1].Rows.Count == 0)
                         {
                             WriteErrorLog("Triggered Date and Time:" + DateTime.Now.ToString() + System.Environment.NewLine + "Message : Templates are not in active mode");
                             WriteErrorLog("*********************************************************************************************");
@@ -346,16 +346,16 @@ namespace SMSSchedulerConsole
         /// </summary>
         public static void WriteErrorLog(string message)
         {
-            StreamWriter penloglink = null;
+            StreamWriter logWriter = null;
             if (!Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog"))
             {
                 Directory.CreateDirectory(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog");
 
             }
-            penloglink = new StreamWriter(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog\\SMSLogFile.txt", true);
-            penloglink.WriteLine(message);
-            penloglink.Flush();
-            penloglink.Close();
+            logWriter = new StreamWriter(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog\\SMSLogFile.txt", true);
+            logWriter.WriteLine(message);
+            logWriter.Flush();
+            logWriter.Close();
         }
 
         /// <summary>

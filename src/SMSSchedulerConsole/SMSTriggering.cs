@@ -84,7 +84,7 @@ namespace SMSSchedulerConsole
             SqlCommand cmd;
             connClass = new SqlConnection(strDecryptedString);
             SqlDataAdapter dataAdapter = new System.Data.SqlClient.SqlDataAdapter();
-            DataSet da = new System.Data.DataSet();
+            DataSet dSet = new System.Data.DataSet();
             cmd = connClass.CreateCommand();
             cmd.Connection = connClass;
             cmd.CommandType = CommandType.StoredProcedure;
@@ -97,13 +97,13 @@ namespace SMSSchedulerConsole
             try
             {
                 dataAdapter.SelectCommand = cmd;
-                dataAdapter.Fill(da);
+                dataAdapter.Fill(dSet);
                 // On success the connection is closed here, so CloseCon in the finally finds it
                 // closed and does nothing.
                 dataAdapter.SelectCommand.Connection.Close();
                 dataAdapter.SelectCommand.Dispose();
                 dataAdapter.Dispose();
-                return da;
+                return dSet;
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ namespace SMSSchedulerConsole
             SqlCommand cmd;
             connClass = new SqlConnection(strDecryptedString);
             SqlDataAdapter dataAdapter = new System.Data.SqlClient.SqlDataAdapter();
-            DataSet da = new System.Data.DataSet();
+            DataSet dSet = new System.Data.DataSet();
             cmd = connClass.CreateCommand();
 
             cmd.Connection = connClass;
@@ -138,11 +138,11 @@ namespace SMSSchedulerConsole
             try
             {
                 dataAdapter.SelectCommand = cmd;
-                dataAdapter.Fill(da);
+                dataAdapter.Fill(dSet);
                 dataAdapter.SelectCommand.Connection.Close();
                 dataAdapter.SelectCommand.Dispose();
                 dataAdapter.Dispose();
-                return da;
+                return dSet;
             }
             catch (Exception ex)
             {
