@@ -36,8 +36,7 @@ namespace SMSSchedulerConsole
         {
             try
             {
-                DataSet dsTemplateDetails = new DataSet();
-                dsTemplateDetails = objSms.GettingDataset("Proc_TA_SelectTemplateDetailsForSMSTriggering");
+                DataSet dsTemplateDetails = objSms.GettingDataset("Proc_TA_SelectTemplateDetailsForSMSTriggering");
                 string strDestinationKey = string.Empty;
                 string strMessageKey = string.Empty;
                 string strServiceUrl = string.Empty;
@@ -82,14 +81,13 @@ namespace SMSSchedulerConsole
                                 if (dsTemplateDetails.Tables[0].Rows[0]["MessageKey"] != null)
                                     strMessageKey = Convert.ToString(dsTemplateDetails.Tables[0].Rows[0]["MessageKey"]);
 
-                                DataSet dsEmployees = new DataSet();
                                 SqlParameter paramtemplatenames = new SqlParameter("@TemplateName", Convert.ToString(drConfigSettings["TemplateName"]));
                                 SqlParameter paramshiftids = new SqlParameter("@ShiftID", Convert.ToString(drShift["Shift_Id"]));
                                 SqlParameter[] paramCollectshift = new SqlParameter[] { paramtemplatenames, paramshiftids };
                                 // The first row of table 0 carries the message text, template
                                 // name, exception list and next trigger time; table 1 lists one
                                 // row per recipient.
-                                dsEmployees = objSms.GettingDataset(paramCollectshift, "Proc_TA_SelectEmployeeDetailsForSmsTriggering");
+                                DataSet dsEmployees = objSms.GettingDataset(paramCollectshift, "Proc_TA_SelectEmployeeDetailsForSmsTriggering");
                                 // Set only where the message contains "{User Name}"; otherwise the
                                 // failure log rows below carry an empty message.
                                 string strNewMessage = string.Empty;
@@ -267,8 +265,7 @@ namespace SMSSchedulerConsole
                
                 // GetWhiteListData returns an empty table when its query fails, so the message is
                 // still sent without the suffix.
-                DataTable dtWhiteList = new DataTable();
-                dtWhiteList = GetWhiteListData();
+                DataTable dtWhiteList = GetWhiteListData();
 
                 if (dtWhiteList.Rows.Count > 0)
                 {
@@ -280,7 +277,7 @@ namespace SMSSchedulerConsole
                     }
                 }
 
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(serviceUrl.ToString());                             
+                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(serviceUrl);                             
                 req.Method = "GET";
                 // GetResponse throws WebException for error status codes and network failures,
                 // which lands in the catch below.
@@ -305,7 +302,7 @@ namespace SMSSchedulerConsole
                 // fails, the exception leaves this method.
                 InsertLogDetails(templateId, ReceiversID, exceptionEmployees, false, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
                
-                WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + System.Environment.NewLine + "Template Name: " + TemplateName + System.Environment.NewLine + "Shift ID: " + Convert.ToString(ShiftID) + System.Environment.NewLine + "Error in SMS Triggering : " + ex.Message.ToString() + System.Environment.NewLine + "Recipient: " + receivers + System.Environment.NewLine + "Message Content: " + SMSTemplate);
+                WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + System.Environment.NewLine + "Template Name: " + TemplateName + System.Environment.NewLine + "Shift ID: " + Convert.ToString(ShiftID) + System.Environment.NewLine + "Error in SMS Triggering : " + ex.Message + System.Environment.NewLine + "Recipient: " + receivers + System.Environment.NewLine + "Message Content: " + SMSTemplate);
                 WriteErrorLog("*********************************************************************************************");
 
             }
@@ -346,13 +343,12 @@ namespace SMSSchedulerConsole
         /// </summary>
         public static void WriteErrorLog(string message)
         {
-            StreamWriter logWriter = null;
             if (!Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog"))
             {
                 Directory.CreateDirectory(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog");
 
             }
-            logWriter = new StreamWriter(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog\\SMSLogFile.txt", true);
+            StreamWriter logWriter = new StreamWriter(System.AppDomain.CurrentDomain.BaseDirectory + "\\SMSLog\\SMSLogFile.txt", true);
             logWriter.WriteLine(message);
             logWriter.Flush();
             logWriter.Close();
